@@ -22,9 +22,9 @@ namespace SelviRo {
             RefreshPlayer();
         }
         private async void ClaimDailyReward(object sender, RoutedEventArgs e) { await ClaimDailyReward(); }
-        private async void ClaimAdmin(object sender, RoutedEventArgs e) { await ClaimAdmin(); }
-        private async void Install(object sender, RoutedEventArgs e) { await Work(false); }
-        private async void Verify(object sender, RoutedEventArgs e) { await Work(true); }
+        private async void ClaimAdmin(object sender, RoutedEventArgs e) { await ClaimAdministrator(); }
+        private async void Install(object sender, RoutedEventArgs e) { await Work(true); }
+        private async void Verify(object sender, RoutedEventArgs e) { await Work(false); }
         private async void RefreshClick(object sender, RoutedEventArgs e) { await RefreshRemoteState(); }
 
         private async void AutoRefreshInfo(object sender, EventArgs e) {

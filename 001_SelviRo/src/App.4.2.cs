@@ -30,7 +30,7 @@ namespace SelviRo
 {
  public partial class App
  {
-  async Task DoWork(bool play)
+  async Task Work(bool play)
   {
    // Every work and login entry point checks all four flags, so only one of verification, login,
    // self-update or start can run at a time.
@@ -46,7 +46,7 @@ namespace SelviRo
    // A nickname is required only when Discord sign-in is not. Otherwise the player ID comes from
    // the Discord session.
    string dir=settings.LocalDevelopment?settings.LocalGameDirectory:settings.GameDirectory; if(!Directory.Exists(dir)||(!config.RequireDiscord&&string.IsNullOrWhiteSpace(settings.Nickname))){ShowGameSettings();Status(settings.LocalDevelopment?"Укажите папку локального клиента и сохраните подключение.":"Укажите папку игры и нажмите «Сохранить папку игры».");return;}
-   SetBusy(true); cancellation=new CancellationTokenSource(); var token=cancellation.Token; Get<TextBlock>("ProgressPercent").Text="…"; Get<TextBlock>("ProgressDetail").Text="Получение списка файлов"; Get<TextBlock>("VersionLabel").Text="Проверка файлов…"; var p=new Progress<UpdateProgress>(Show);
+   SetBusy(true); cancellation=new CancellationTokenSource(); var token=cancellation.Token; Get<TextBlock>("ProgressPercent").Text="…"; Get<TextBlock>("ProgressDetail").Text="Получение списка файлов"; Get<TextBlock>("VersionLabel").Text="Проверка файлов…"; var p=new Progress<UpdateProgress>(ShowUpdateProgress);
    try {
     if(GameLauncher.IsRunning())throw new InvalidOperationException("Закройте Gothic II перед проверкой, обновлением или запуском.");
     if(settings.LocalDevelopment){var ep=ParseLocalEndpoint(settings.LocalEndpoint);await ValidateDevelopmentAddress(ep.Address);}
@@ -121,7 +121,7 @@ namespace SelviRo
    }
   }
 
-  async Task DoLogin(bool desktop)
+  async Task SignIn(bool desktop)
   {
    if(loginBusy||busy||selfUpdating||workStarting)return;
    loginBusy=true;loginCancellation=new CancellationTokenSource();RefreshLoginButtons();

@@ -17,7 +17,7 @@ namespace SelviRo
 {
     public partial class App
     {
-        private async Task RefreshStatus()
+        private async Task RefreshConnectionState()
         {
             // Overlapping refreshes are skipped. The flag is always cleared in finally.
             if(statusRefreshBusy || windowClosed) return;
@@ -109,13 +109,13 @@ namespace SelviRo
             catch(Exception ex) { account = null; PopulateAccount(); Log("Кабинет: " + ex.Message); }
         }
 
-        private async Task RestoreDiscordSession()
+        private async Task ValidateSavedDiscordSession()
         {
             if(discord.Session == null) return;
             try
             {
                 account = await discord.Profile(CancellationToken.None);
-                OnUi(RefreshDiscordState);
+                OnUi(ShowDiscordSignedIn);
             }
             catch
             {
@@ -126,12 +126,12 @@ namespace SelviRo
                     settings.DiscordSession = "";
                     Json.Write(settingsFile,settings);
                     account = null;
-                    OnUi(Clear);
+                    OnUi(ShowSessionExpired);
                 }
             }
         }
 
-        private async Task RefreshRemoteData()
+        private async Task RefreshRemoteState()
         {
             if(remoteRefreshBusy || windowClosed || busy || selfUpdating) return;
             remoteRefreshBusy = true;

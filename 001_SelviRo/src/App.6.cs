@@ -20,14 +20,14 @@ namespace SelviRo
         /// Returns whether the running launcher matches the published release. versionBusy and
         /// ApplyVersionGate are updated before and after the fetch.
         /// </summary>
-        async Task<bool> CheckLauncherVersion(bool force = false)
+        async Task<bool> ReadLauncherVersion(bool force)
         {
             if (selfUpdating) return false;
             if (settings.LocalDevelopment)
             {
                 launcherCurrent = true;
                 launcherRelease = null;
-                launcherVersionText.Text = "Лаунчер 1.5.4 · локальная разработка";
+                launcherVersionText.Text = "Лаунчер 1.5.2 · локальная разработка";
                 launcherUpdateButton.Content = "Локальный режим";
                 ApplyVersionGate();
                 return true;
@@ -43,8 +43,8 @@ namespace SelviRo
                 launcherRelease = release;
                 // Only exact equality with the built-in version counts as current. Any other
                 // published version, newer or older, marks the launcher as outdated.
-                launcherCurrent = release.Version == "1.5.4";
-                launcherVersionText.Text = launcherCurrent ? "Лаунчер 1.5.4 · актуален" : "Требуется лаунчер " + release.Version + " (установлен 1.5.4)";
+                launcherCurrent = release.Version == "1.5.2";
+                launcherVersionText.Text = launcherCurrent ? "Лаунчер 1.5.2 · актуален" : "Требуется лаунчер " + release.Version + " (установлен 1.5.2)";
                 launcherUpdateButton.Content = launcherCurrent ? "Проверить версию" : "Обновить лаунчер";
             }
             catch (Exception e)
@@ -63,7 +63,7 @@ namespace SelviRo
 
         async Task UpdateLauncher()
         {
-            string update = Path.Combine(baseDir, "DivineShardUpdater.exe");
+            string update = Path.Combine(baseDir, "PelviVikUpdater.exe");
             string staged = null;
             selfUpdating = true; cancellation = new CancellationTokenSource(); SetBusy(true);
             // Each attempt stages into a fresh GUID folder, so files from an earlier attempt never
@@ -153,7 +153,7 @@ namespace SelviRo
             finally { contentRefreshBusy = false; }
         }
 
-        async void OpenArticle(NewsItem item)
+        async void ShowArticle(NewsItem item)
         {
             if (!Https(item.Url)) return;
             Uri address = new Uri(item.Url);
@@ -172,7 +172,7 @@ namespace SelviRo
                 await web.EnsureCoreWebView2Async(environment);
                 if (generation != articleGeneration) return;
                 web.CoreWebView2.Settings.IsStatusBarEnabled = false;
-                web.CoreWebView2.NewWindowRequested += ArticleNewWindowRequested;
+                web.CoreWebView2.NewWindowRequested += OnPlayerNewWindowRequested;
                 web.CoreWebView2.NavigationStarting += (_, args) =>
                 {
                     Uri target;

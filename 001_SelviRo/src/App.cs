@@ -35,26 +35,9 @@ public partial class App {
     var info = GraphicsSettings.Inspect(graphicsRoot);
     // A Conflict or any other unrecognised mode clears the selection, so Apply asks the user to
     // choose first.
-    Get<ComboBox>("GraphicsMode").SelectedIndex = info.Mode == GraphicsMode.ReShade ? 1 : (info.Mode == GraphicsMode.Stock ? 0 : -1);
+    Get<ComboBox>("GraphicsMode").SelectedIndex = info.Mode == GraphicsMode.ReShade ? 1 : (info.Mode == GraphicsMode.Standard ? 0 : -1);
     Get<TextBlock>("GraphicsInfo").Text = info.Description;
     Get<Button>("GraphicsApply").IsEnabled = info.Mode != GraphicsMode.Conflict && !busy && !graphicsBusy;
-  }
-  async System.Threading.Tasks.Task ApplyGraphicsSettings() {
-    // This blocks re-entry while an apply or other work is running.
-    if (graphicsBusy || busy) return;
-    var combo = Get<ComboBox>("GraphicsMode");
-    if (combo.SelectedIndex < 0) { Notice("Выберите графическую сборку."); return; }
-    var selected = combo.SelectedIndex == 1 ? GraphicsMode.ReShade : GraphicsMode.Stock;
-    // The root is read on the UI thread and captured, so the worker uses the value from click
-    // time.
-    var root = EffectiveGraphicsRoot();
-    graphicsBusy = true;
-    SetBusy(true);
-    // The mode is saved to config only after Apply succeeds. A failed apply leaves the stored mode
-    // unchanged.
-    try { await System.Threading.Tasks.Task.Run(() => GraphicsSettings.Apply(root, selected)); config.GraphicsMode = selected; WriteConfig(config); status.Text = "Графические настройки обновлены."; Notice("Графические настройки обновлены."); }
-    catch (Exception ex) { Notice(ex.Message, true, "Не удалось применить графику"); }
-    finally { graphicsBusy = false; SetBusy(false); RefreshGraphicsSettings(); }
   }
   void BuildDivineUi() {
     var content = new StackPanel { Margin = new Thickness(28) };
@@ -213,7 +196,7 @@ public partial class App {
     panel.Children.Add(GameControl<TextBox>("DevelopmentAuthUrl", new TextBox { Text = settings.DevelopmentAuthUrl }));
     panel.Children.Add(GameLabel("Манифест по умолчанию выключен. При включении файлы проверяются и обновляются по манифесту сайта. Примените выбор кнопкой «Сохранить подключение». Discord и билеты обязательны. IP публичного сервера запрещён; локальный сервер должен иметь public=false.", 12));
     var save = new Button { Content = "Сохранить подключение", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0,8,0,0) };
-    save.Click += async (s,e) => await SaveDevelopmentSettings();
+    BindLocalControls(localMode, localManifest, browseRow, save);
     panel.Children.Add(save);
     content.Children.Add(GamePanel(panel));
   }
@@ -221,16 +204,9 @@ public partial class App {
     using(var dialog=new System.Windows.Forms.FolderBrowserDialog { Description="Выберите корневую папку локального Gothic II", SelectedPath=settings.LocalGameDirectory, ShowNewFolderButton=true })
       if(dialog.ShowDialog()==System.Windows.Forms.DialogResult.OK) Get<TextBox>("LocalGamePath").Text=dialog.SelectedPath;
   }
-  private async System.Threading.Tasks.Task ValidateDevelopmentAddress(System.Net.IPAddress address) {
-    await System.Threading.Tasks.Task.Run(() => {
-      // Adapter enumeration runs on the thread pool. Any exception surfaces to the caller through
-      // the awaited task.
-      LanDiagnostics.RequireLocalAddress(address, LanDiagnostics.Adapters());
-    });
-  }
   private void BuildLauncherUpdateUi() {
     var content=(Panel)Get<Button>("DiscordSocial").Parent;
-    launcherVersionText=new TextBlock{Text="Лаунчер 1.5.4 · проверка версии…",TextWrapping=TextWrapping.Wrap,FontSize=11,Margin=new Thickness(0,12,0,6)};
+    launcherVersionText=new TextBlock{Text="Лаунчер 1.5.2 · проверка версии…",TextWrapping=TextWrapping.Wrap,FontSize=11,Margin=new Thickness(0,12,0,6)};
     launcherUpdateButton=new Button{Content="Проверить версию",Margin=new Thickness(0,0,0,8)};
     // The same button re-checks when the version is current and starts the update otherwise.
     launcherUpdateButton.Click+=async (s,e)=>{ if(launcherCurrent) await ReadLauncherVersion(true); else await UpdateLauncher(); };
@@ -253,47 +229,6 @@ public partial class App {
     return ReadLauncherVersion(true);
   }
 
-  private async System.Threading.Tasks.Task<bool> ReadLauncherVersion(bool force) {
-    var result=await versionClient.CheckAsync(force);
-    // If the awaited check resumes off the UI thread, the whole method is re-run through the
-    // dispatcher, so the version check runs again there before any control is touched.
-    if(!Dispatcher.CheckAccess()){return await Dispatcher.Invoke(()=>ReadLauncherVersion(force));}
-    if(result.State==LauncherVersionState.Current){
-      launcherCurrent=true; versionBusy=false;
-      launcherVersionText.Text="Лаунчер: "+LauncherVersion.Current+" · актуальная версия";
-      launcherUpdateButton.Content=force ? "Версия актуальна" : "Проверить версию";
-    } else if(result.State==LauncherVersionState.UpdateRequired){
-      launcherCurrent=false; versionBusy=false;
-      launcherVersionText.Text="Текущая: "+LauncherVersion.Current+" → новая: "+result.Version+(result.TimedOut ? "\nСпискам версий задан лимит 1,8 с; попробуйте проверку снова." : "");
-      launcherUpdateButton.Content="Скачать лаунчер";
-    } else {
-      launcherCurrent=false; versionBusy=false;
-      launcherVersionText.Text="Версия пока недоступна. Вход заблокирован до проверки списка версий.";
-      launcherUpdateButton.Content="Проверить версию";
-    }
-    ApplyVersionGate();
-    return launcherCurrent;
-  }
-
-  private async System.Threading.Tasks.Task UpdateLauncher() {
-    // The version is read back from the status text. "Текущая: A → новая: B" splits into segments
-    // whose last one, trimmed, is "новая: B". Without an arrow, a generic phrase is used.
-    string version=launcherVersionText.Text.Contains("→") ? launcherVersionText.Text.Split(new[]{"\n","→"},StringSplitOptions.RemoveEmptyEntries).Last().Trim() : "новой версии";
-    if(!Question("Скачать и применить лаунчер "+version+"?")) return;
-    // selfUpdating is set before the download, so the gate disables all three buttons during it.
-    selfUpdating=true; ApplyVersionGate(); status.Text="Проверка подписи обновления…";
-    try{
-      string exe=await versionClient.DownloadVerifiedUpdateAsync(System.Threading.CancellationToken.None);
-      // Declining here returns without restarting. The finally block re-enables the buttons.
-      if(!Question("Загружен лаунчер \""+version+"\". Перезапустить игровой лаунчер и продолжить выполнение?")) return;
-      workStarting=true; ApplyVersionGate(); status.Text="Готовлю перезапуск без потери записи…";
-      LauncherVersion.StartSuccessor(exe,workFile,workId,ProcessSecurity);
-      // The window closes only after the successor process has been started.
-      window.Close();
-    }catch(OperationCanceledException){status.Text="Обновление отменено.";}
-    catch(Exception ex){Notice(ex.Message,true,"Обновление не установлено");}
-    finally{selfUpdating=false; ApplyVersionGate();}
-  }
   private void CloseArticle() {
     articleGeneration++;
     if(articleView!=null){

@@ -27,12 +27,12 @@ namespace SelviRo
     public static class LauncherRelease
     {
         public const string Version = "1.5.2";
-        public const string Endpoint = "https://shard-portal.example/api/launcher/version";
-        public const string MirrorRoot = "https://s3.twcstorage.ru/pelvivik/launcher/";
+        public const string Endpoint = "https://updates.example/api/launcher/version";
+        public const string MirrorRoot = "https://mirror.example/launcher/";
         public const string MirrorEndpoint = MirrorRoot + "version.json";
-        public const string BackupMirrorRoot = "https://pelvivik.s3.twcstorage.ru/launcher/";
+        public const string BackupMirrorRoot = "https://backup-mirror.example/launcher/";
         public const string BackupMirrorEndpoint = BackupMirrorRoot + "version.json";
-        public static readonly string[] Files = { "NorneRel.exe", "PelviVikUpdater.exe", "NorneRel.exe.config", "launcher-version.json", "launcher.json", "g2o-version.lock.json", "README.txt", "THIRD-PARTY-NOTICES.md", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.Wpf.dll", "WebView2Loader.dll", "src/MainWindow.xaml", "assets/pelvivik.png", "assets/crystal-icon.png", "assets/panel-wide-hd.png", "assets/panel-portrait-hd.png", "assets/button-idle-hd.png", "assets/button-active-hd.png", "assets/RGMMENU.png", "assets/RGCGBT1.png", "assets/RGCGBT2.png", "assets/dsmenu.png", "assets/dsgbt1.png", "assets/dsgbt2.png", "assets/music.mp3", "assets/click.mp3" };
+        public static readonly string[] Files = { "PelviVikLauncher.exe", "PelviVikUpdater.exe", "PelviVikLauncher.exe.config", "launcher-version.json", "launcher.json", "g2o-version.lock.json", "README.txt", "THIRD-PARTY-NOTICES.md", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.Wpf.dll", "WebView2Loader.dll", "src/MainWindow.xaml", "assets/pelvivik.png", "assets/crystal-icon.png", "assets/panel-wide-hd.png", "assets/panel-portrait-hd.png", "assets/button-idle-hd.png", "assets/button-active-hd.png", "assets/RGMMENU.png", "assets/RGCGBT1.png", "assets/RGCGBT2.png", "assets/dsmenu.png", "assets/dsgbt1.png", "assets/dsgbt2.png", "assets/music.mp3", "assets/click.mp3" };
 
         public static void Validate(ReleaseManifest manifest)
         {
@@ -42,7 +42,7 @@ namespace SelviRo
             // The base URL must be plain HTTPS with no port, user info, query or fragment. It must
             // be either the site under /releases/.../ or exactly one of the two mirror release
             // folders for this version.
-            if (!baseUri || u.Scheme != Uri.UriSchemeHttps || !u.IsDefaultPort || u.UserInfo != "" || u.Query != "" || u.Fragment != "" || ((u.Host != "shard-portal.example" || !u.AbsolutePath.StartsWith("/releases/") || !u.AbsolutePath.EndsWith("/")) && !mirrorMatches)) throw new IOException("Неверный адрес обновления лаунчера.");
+            if (!baseUri || u.Scheme != Uri.UriSchemeHttps || !u.IsDefaultPort || u.UserInfo != "" || u.Query != "" || u.Fragment != "" || ((u.Host != "updates.example" || !u.AbsolutePath.StartsWith("/releases/") || !u.AbsolutePath.EndsWith("/")) && !mirrorMatches)) throw new IOException("Неверный адрес обновления лаунчера.");
             var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase); long total = 0;
             foreach (var file in manifest.Files)
             {

@@ -55,7 +55,7 @@ public partial class App {
     Get<TextBlock>("ProgressPercent").Text = "…";
     Get<TextBlock>("ProgressDetail").Text = "Получение списка файлов";
     Get<TextBlock>("VersionLabel").Text = "Проверка файлов…";
-    var progress = new Progress<UpdateProgress>(UpdateProgress);
+    var progress = new Progress<UpdateProgress>(ShowUpdateProgress);
     try {
       // Refuse while the game runs, so files are not checked or replaced under a live client.
       if (GameLauncher.IsRunning()) throw new InvalidOperationException("Закройте Gothic II перед проверкой, обновлением или запуском.");

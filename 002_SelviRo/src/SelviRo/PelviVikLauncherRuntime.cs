@@ -25,7 +25,7 @@ public static class LauncherRelease
     public static readonly string[] Files =
     {
         "PelviVikLauncher.exe",
-        "DalveLix.exe",
+        "PelviVikUpdater.exe",
         "PelviVikLauncher.exe.config",
         "launcher-version.json",
         "launcher.json",

@@ -197,7 +197,7 @@ namespace SelviRo {
             // With offset fixed at 0, the free-space check always requires the full file size on
             // the drive holding the part file.
             long offset = 0; DriveInfo drive = new DriveInfo(Path.GetPathRoot(part)); if (drive.AvailableFreeSpace < (offset == 0 ? file.Size : 64*1024*1024)) throw new IOException("Недостаточно свободного места.");
-            using (CancellationTokenSource stall = CancellationTokenSource.CreateLinkedTokenSource(token)) using (HttpResponseMessage response = await net.StartFile(url, offset, stall.Token)) using (Stream input = await response.Content.ReadAsStreamAsync())
+            using (CancellationTokenSource stall = CancellationTokenSource.CreateLinkedTokenSource(token)) using (HttpResponseMessage response = await net.Get(url, offset, stall.Token)) using (Stream input = await response.Content.ReadAsStreamAsync())
             using (FileStream output = new FileStream(part, FileMode.Append, FileAccess.Write, FileShare.None, 128 * 1024, true)) {
                 byte[] buffer = new byte[128 * 1024]; int transferred;
                 // Each read re-arms a 30-second timer on the linked token, so a stalled connection

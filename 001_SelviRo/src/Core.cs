@@ -227,10 +227,10 @@ namespace SelviRo
             // as NUL or COM1.txt, in any case.
             foreach (string s in value.Split('/')) if (s.Length == 0 || s == "." || s == ".." || s.EndsWith(".") || s.EndsWith(" ") || s.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || Regex.IsMatch(s, "^(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])($|\\.)", RegexOptions.IgnoreCase)) throw new InvalidDataException("Недопустимый путь: " + value);
             string n = value.ToLowerInvariant();
-            // Under multiplayer/store, only .vdf files directly inside pelvivik or rgc, plus those
+            // Under multiplayer/store, only .vdf files directly inside divineshard or rgc, plus those
             // folders themselves, are allowed. Every other store path counts as server-side.
-            bool serverStore = Regex.IsMatch(n, @"\Amultiplayer/store/(?:pelvivik|rgc)/[^/]+\.vdf\z");
-            bool serverStoreRoot = n == "multiplayer" || n == "multiplayer/store" || n == "multiplayer/store/pelvivik" || n == "multiplayer/store/rgc";
+            bool serverStore = Regex.IsMatch(n, @"\Amultiplayer/store/(?:divineshard|rgc)/[^/]+\.vdf\z");
+            bool serverStoreRoot = n == "multiplayer" || n == "multiplayer/store" || n == "multiplayer/store/divineshard" || n == "multiplayer/store/rgc";
             // Everything under multiplayer/version is rejected except 0.3.9.dll.
             bool fixedG2o = n.StartsWith("multiplayer/version/") && n != "multiplayer/version/0.3.9.dll";
             if (fixedG2o || n.StartsWith("multiplayer/launcher/") || n.StartsWith("multiplayer/update/") || n == "multiplayer/update_uuid" || n == "multiplayer/g2o_urlprotocol.exe") throw new InvalidDataException("Версия G2O 0.3.9.3 зафиксирована; обновление запрещено: " + value);

@@ -134,6 +134,7 @@ namespace SelviRo.Tests
             Assert.StartsWith("--connect 10.0.0.2:20004 --version 0.3.9 --nickname Игрок_1 --lang ru --ds-build", GameLauncher.BuildArguments(config, "Игрок_1", null, "10.0.0.2", 20004));
             Assert.EndsWith("--ds-ticket " + ticket, GameLauncher.BuildArguments(config, "123456789012345678", ticket));
             Assert.Throws<ArgumentException>(() => GameLauncher.BuildArguments(config, "Игрок_1", null, "127.0.0.1", 20004));
+            Assert.Throws<ArgumentException>(() => GameLauncher.BuildArguments(config, "Игрок_1", null, "10.0.0.2", 20003));
             Assert.Throws<ArgumentException>(() => GameLauncher.BuildArguments(config, "Игрок_1", "RS" + new string('a', 21)));
             Assert.Throws<ArgumentException>(() => GameLauncher.BuildArguments(config, "a b", null));
         }

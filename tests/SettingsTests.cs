@@ -44,7 +44,7 @@ namespace SelviRo.Tests
             Assert.Equal("Всего в игре: 01 : 01 (сутки : часы)", online["details"]);
             Assert.Equal("Играет в Рать", online["state"]);
             Assert.False(online.ContainsKey("timestamps"));
-            Assert.Equal("00 : 00", DiscordPresence.FormatPlaytime(-5));
+            Assert.Equal("00 : 00", DiscordPresence.FormatPlaytime(-120));
             Assert.Equal("10 : 23", DiscordPresence.FormatPlaytime(263 * 60 + 59));
         }
 
@@ -76,8 +76,9 @@ namespace SelviRo.Tests
                 var installed = GraphicsSettings.Inspect(client);
                 Assert.Equal(GraphicsMode.ReShade, installed.Mode);
                 Assert.False(installed.NeedsUpgrade);
-                Stand.Write(client, "System/d3d11.dll", new byte[1]);
-                Assert.Equal(GraphicsMode.Conflict, GraphicsSettings.Inspect(client).Mode);
+                string other = Client();
+                Stand.Write(other, "System/d3d11.dll", new byte[1]);
+                Assert.Equal(GraphicsMode.Conflict, GraphicsSettings.Inspect(other).Mode);
 
                 string foreign = Client();
                 Stand.Write(foreign, "System/dxgi.dll", new byte[] { 1, 2, 3 });

@@ -82,6 +82,7 @@ namespace SelviRo.Tests
             Assert.Equal(DiscordId, restored.DiscordId);
             Assert.Null(SavedDiscordSession.Unprotect("not base64!"));
             Assert.Null(SavedDiscordSession.Unprotect(Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"SessionToken\":\"x\"}"))));
+            Assert.Null(SavedDiscordSession.Unprotect(SavedDiscordSession.Protect(new DiscordSession { SessionToken = "token" })));
             Assert.Equal("", SavedDiscordSession.Protect(new DiscordSession { DiscordId = DiscordId }));
         }
 
@@ -170,7 +171,7 @@ namespace SelviRo.Tests
             int udp, closed = Stand.FreePort();
             using (Stand.Hosting(Stand.Folder(), out udp))
             {
-                Assert.Equal(1, await ServerStatus.Select("127.0.0.1", udp, "127.0.0.1", closed));
+                Assert.Equal(1, await ServerStatus.Select("127.0.0.1", udp, "127.0.0.1", udp));
                 Assert.Equal(2, await ServerStatus.Select("127.0.0.1", closed, "127.0.0.1", udp));
                 Assert.Equal(0, await ServerStatus.Select("127.0.0.1", closed, "", 0));
             }

@@ -57,7 +57,7 @@ namespace SelviRo {
         /// The key covers paths, sizes, hashes and directories in ordinal order, so any manifest
         /// change invalidates the whole verification cache, while reordering entries does not.
         /// </summary>
-        private static string ManifestKey(ReleaseManifest manifest) {
+        internal static string ManifestKey(ReleaseManifest manifest) {
             var builder=new StringBuilder();
             foreach(var value in manifest.Files.OrderBy(value=>value.Path,StringComparer.Ordinal))builder.Append(value.Path).Append('\n').Append(value.Size).Append('\n').Append(value.Sha256.ToLowerInvariant()).Append('\n');
             if(manifest.Directories!=null)foreach(var value in manifest.Directories.OrderBy(value=>value,StringComparer.Ordinal))builder.Append("D\n").Append(value).Append('\n');

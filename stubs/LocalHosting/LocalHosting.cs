@@ -23,7 +23,7 @@ namespace SelviRo.Stubs
     {
         // The gateway's discover magic; a probe carries it at offset 9, the answer at offset 17.
         static readonly byte[] Magic = { 0, 255, 255, 0, 254, 254, 254, 254, 253, 253, 253, 253, 0x12, 0x34, 0x56, 0x78 };
-        public const string ClientId = "100000000000000001";
+        const string ClientId = "100000000000000001";
 
         class Player { public string DiscordId, Username; public bool Administrator, AdminClaimed; public string RewardDay; }
         class Flow { public string Secret; public Player Player; }
@@ -121,7 +121,7 @@ namespace SelviRo.Stubs
             return feed;
         }
 
-        public ReleaseManifest Manifest()
+        ReleaseManifest Manifest()
         {
             var files = new List<ClientFile>();
             foreach (var full in Directory.GetFiles(client, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))

@@ -128,7 +128,7 @@ Border NewsCard(NewsItem item){
         static long SizeOf(ClientFile f){return f.Size;}
         static long SizeOfFile(ClientFile f){return f.Size;}
         void ShowDiscordSignedIn(){Get<TextBlock>("DiscordStatus").Text="Discord: "+discord.Session.Username+" · "+discord.Session.DiscordId;PopulateAccount();RefreshPlayer();}
-        void ShowSessionExpired(){PopulateAccount();RefreshPlayer();Status("Сохранённый вход истёк. Войдите через Discord ещё раз.");}
+        void ShowSessionExpired(){Get<TextBlock>("DiscordStatus").Text="Discord не подключён. Вход в игру закрыт.";PopulateAccount();RefreshPlayer();Status("Сохранённый вход истёк. Войдите через Discord ещё раз.");}
         /// <summary>
         /// New windows from the player are always refused.
         /// </summary>

@@ -208,8 +208,8 @@ public partial class App {
     var content=(Panel)Get<Button>("DiscordSocial").Parent;
     launcherVersionText=new TextBlock{Text="Лаунчер 1.5.2 · проверка версии…",TextWrapping=TextWrapping.Wrap,FontSize=11,Margin=new Thickness(0,12,0,6)};
     launcherUpdateButton=new Button{Content="Проверить версию",Margin=new Thickness(0,0,0,8)};
-    // The same button re-checks when the version is current and starts the update otherwise.
-    launcherUpdateButton.Click+=async (s,e)=>{ if(launcherCurrent) await ReadLauncherVersion(true); else await UpdateLauncher(); };
+    // The same button re-checks when the version is current or no release is known, and starts the update otherwise.
+    launcherUpdateButton.Click+=async (s,e)=>{ if(launcherCurrent || launcherRelease==null) await ReadLauncherVersion(true); else await UpdateLauncher(); };
     content.Children.Add(launcherVersionText); content.Children.Add(launcherUpdateButton);
     // This sets Play and Verify from launcherCurrent before any check has finished.
     ApplyVersionGate();

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using SelviRo.Stubs;
 using Xunit;
 
 namespace SelviRo.Tests
@@ -141,6 +142,47 @@ namespace SelviRo.Tests
         {
             Assert.Equal("granted", await Authorize(false));
             await Assert.ThrowsAsync<DiscordDesktopException>(() => Authorize(true));
+        }
+
+        // L8 against the stand-in: without the Discord app the sign-in asks to open it; with the app
+        // serving the pipe it ends with the app's account, which the service then answers for.
+        [Fact]
+        public async Task DesktopSignInThroughDiscordApp()
+        {
+            int udp;
+            using (var host = Stand.Hosting(Stand.Folder(), out udp))
+            using (var login = new DiscordLogin(new LauncherConfig { AuthBaseUrl = host.Root, AllowLocalHttp = true }))
+            {
+                var error = await Assert.ThrowsAsync<DiscordDesktopException>(() => login.LoginDesktop(CancellationToken.None));
+                Assert.StartsWith("Откройте приложение Discord", error.Message);
+                using (var app = new DiscordApp(host, DiscordId, "Tester"))
+                {
+                    app.Start();
+                    await login.LoginDesktop(CancellationToken.None);
+                }
+                Assert.Equal(DiscordId, login.Session.DiscordId);
+                Assert.Equal("Tester", (await login.Profile(CancellationToken.None)).Characters[0].Name);
+            }
+        }
+
+        // L20: the presence with the configured application id reaches the Discord app.
+        [Fact]
+        public async Task PresenceReachesDiscordApp()
+        {
+            var config = Json.Read<LauncherConfig>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher.json"));
+            int udp;
+            using (var host = Stand.Hosting(Stand.Folder(), out udp))
+            using (var app = new DiscordApp(host, DiscordId, "Tester"))
+            using (var login = new DiscordLogin(config))
+            {
+                app.Start();
+                using (var presence = new DiscordPresence(config.DiscordApplicationId, token => login.Presence(token)))
+                {
+                    for (int wait = 0; wait < 100 && presence.Status != "Discord activity acknowledged"; wait++) await Task.Delay(100);
+                    Assert.Equal("Discord activity acknowledged", presence.Status);
+                }
+                Assert.Equal(Stand.Serialize(DiscordPresence.Activity(false, 0)), Stand.Serialize(app.Activity));
+            }
         }
 
         sealed class Redirects : HttpMessageHandler

@@ -1,9 +1,10 @@
 // STAND-IN, not part of the launcher. It replaces, on 127.0.0.1, the far sides the launcher talks to
 // and that cannot be had here: the project's site (content feed), its update hosting (resource
 // manifest and files with HTTP Range), its sign-in service (the routes DiscordLogin calls; the
-// Discord side is a local confirmation page) and the game gateway's UDP "discover" answer.
+// Discord side is a local confirmation page, or the Discord app stand-in of DiscordApp.cs) and the
+// game gateway's UDP "discover" answer.
 //
-// Start: mono LocalHosting.exe <client folder> [http port, 8094] [udp port, 20003]
+// Start: mono LocalHosting.exe <client folder> [http port, 8094] [udp port, 20003] [--discord <id> <name>]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,7 +24,7 @@ namespace SelviRo.Stubs
     {
         // The gateway's discover magic; a probe carries it at offset 9, the answer at offset 17.
         static readonly byte[] Magic = { 0, 255, 255, 0, 254, 254, 254, 254, 253, 253, 253, 253, 0x12, 0x34, 0x56, 0x78 };
-        const string ClientId = "100000000000000001";
+        internal const string ClientId = "100000000000000001";
 
         class Player { public string DiscordId, Username; public bool Administrator, AdminClaimed; public string RewardDay; }
         class Flow { public string Secret; public Player Player; }
@@ -37,6 +38,8 @@ namespace SelviRo.Stubs
         readonly Dictionary<string, Flow> flows = new Dictionary<string, Flow>();
         readonly Dictionary<string, Player> sessions = new Dictionary<string, Player>();
         readonly Dictionary<string, Player> players = new Dictionary<string, Player>();
+        // One-time codes that the Discord app stand-in hands out, each bound to its account.
+        readonly Dictionary<string, Player> codes = new Dictionary<string, Player>();
         // Hashes are kept per path, size and write time, so a rebuilt manifest hashes only changed files.
         readonly Dictionary<string, string> hashes = new Dictionary<string, string>();
 
@@ -93,6 +96,7 @@ namespace SelviRo.Stubs
                 else if (path.StartsWith("/files/")) File(request, response, path.Substring("/files/".Length));
                 else if (path == "/health") Send(response, 200, new AuthHealth { Ready = true, ClientId = ClientId, IdentityProvider = "" });
                 else if (path == "/auth/confirm") Confirm(request, response);
+                else if (path == "/oauth/callback") Callback(request, response);
                 else if (request.HttpMethod == "POST" && path == "/v1/auth/start") Start(response);
                 else if (request.HttpMethod == "POST" && path == "/v1/auth/poll") Poll(request, response);
                 else if (path.StartsWith("/v1/")) Account(request, response, path.Substring(4));
@@ -214,6 +218,15 @@ namespace SelviRo.Stubs
         // The browser page stands in for Discord: it asks for the Discord id and name to sign in with.
         void Confirm(HttpListenerRequest request, HttpListenerResponse response)
         {
+            if (request.HttpMethod == "GET" && (request.Headers["Accept"] ?? "").IndexOf("text/html", StringComparison.Ordinal) < 0)
+            {
+                // The launcher's own client (not a browser) is sent to Discord's authorize address,
+                // which it hands to the Discord app instead of opening it.
+                response.Redirect("https://discord.com/oauth2/authorize?client_id=" + ClientId + "&scope=identify&response_type=code&state=" +
+                    Uri.EscapeDataString(request.QueryString["request"] ?? "") + "&redirect_uri=" + Uri.EscapeDataString(root + "oauth/callback"));
+                response.Close();
+                return;
+            }
             if (request.HttpMethod == "GET")
             {
                 string id = HttpUtility.HtmlAttributeEncode(request.QueryString["request"] ?? "");
@@ -232,10 +245,43 @@ namespace SelviRo.Stubs
             {
                 if (!flows.TryGetValue(form["request"] ?? "", out flow) || flow.Player != null) { Send(response, 404, "<p>Запрос входа не найден.</p>"); return; }
                 if (!System.Text.RegularExpressions.Regex.IsMatch(discordId, @"\A[0-9]{17,20}\z") || username == "") { Send(response, 400, "<p>Нужны Discord ID (17–20 цифр) и имя.</p>"); return; }
-                Player player;
-                if (!players.TryGetValue(discordId, out player)) players[discordId] = player = new Player { DiscordId = discordId };
-                player.Username = username;
+                Player player = Sign(discordId, username);
                 player.Administrator |= form["administrator"] == "1";
+                flow.Player = player;
+            }
+            Send(response, 200, "<p>Вход подтверждён. Вернитесь в лаунчер.</p>");
+        }
+
+        Player Sign(string discordId, string username)
+        {
+            Player player;
+            if (!players.TryGetValue(discordId, out player)) players[discordId] = player = new Player { DiscordId = discordId };
+            player.Username = username;
+            return player;
+        }
+
+        /// <summary>A one-time code for the account that the Discord app is signed in as.</summary>
+        internal string Code(string discordId, string username)
+        {
+            lock (gate)
+            {
+                string code = Token("", 24);
+                codes[code] = Sign(discordId, username);
+                return code;
+            }
+        }
+
+        // Discord's redirect with the app's code: the code is redeemed and its account bound to the flow.
+        void Callback(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            lock (gate)
+            {
+                Flow flow;
+                Player player;
+                string code = request.QueryString["code"] ?? "";
+                if (!flows.TryGetValue(request.QueryString["state"] ?? "", out flow) || flow.Player != null) { Send(response, 404, "<p>Запрос входа не найден.</p>"); return; }
+                if (!codes.TryGetValue(code, out player)) { Send(response, 400, "<p>Неверный код Discord.</p>"); return; }
+                codes.Remove(code);
                 flow.Player = player;
             }
             Send(response, 200, "<p>Вход подтверждён. Вернитесь в лаунчер.</p>");
@@ -305,15 +351,25 @@ namespace SelviRo.Stubs
 
         static void Main(string[] args)
         {
-            if (args.Length < 1 || !Directory.Exists(args[0]))
+            // --discord <id> <name> signs the Discord app stand-in in as that account; without it the pipe is not served.
+            int flag = Array.IndexOf(args, "--discord");
+            string[] account = flag < 0 ? null : args.Skip(flag + 1).Take(2).ToArray();
+            if (flag >= 0) args = args.Take(flag).Concat(args.Skip(flag + 3)).ToArray();
+            if (args.Length < 1 || !Directory.Exists(args[0]) || account != null && (account.Length < 2 ||
+                !System.Text.RegularExpressions.Regex.IsMatch(account[0], @"\A[0-9]{17,20}\z") || account[1].Trim() == ""))
             {
-                Console.Error.WriteLine("Usage: LocalHosting.exe <client folder> [http port, 8094] [udp port, 20003]");
+                Console.Error.WriteLine("Usage: LocalHosting.exe <client folder> [http port, 8094] [udp port, 20003] [--discord <id 17-20 digits> <name>]");
                 Environment.Exit(2);
             }
             int httpPort = args.Length > 1 ? int.Parse(args[1]) : 8094, udpPort = args.Length > 2 ? int.Parse(args[2]) : 20003;
             var host = new LocalHosting(args[0], httpPort, udpPort, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "content.json"));
             host.Start();
             Console.WriteLine("Local hosting on " + host.Root + " (UDP " + udpPort + "), client folder " + args[0]);
+            if (account != null)
+            {
+                new DiscordApp(host, account[0], account[1].Trim()).Start();
+                Console.WriteLine("Discord app on pipe discord-ipc-0, signed in as " + account[1].Trim() + " (" + account[0] + ")");
+            }
             Thread.Sleep(Timeout.Infinite);
         }
     }

@@ -1,10 +1,14 @@
+extern alias updater;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
+using Copy = updater::SelviRo;
 
 namespace SelviRo.Tests
 {
@@ -84,11 +88,54 @@ namespace SelviRo.Tests
             {
                 var manifest = await updater.Fetch(CancellationToken.None);
                 Stand.Write(source, "Data/Speech.vdf", Stand.Bytes(300000, 3));
-                var progress = new Progress(p => { if (p.Stage.StartsWith("Повтор")) Interlocked.Increment(ref attempts); });
+                var progress = new Progress<UpdateProgress>(p => { if (p.Stage.StartsWith("Повтор")) Interlocked.Increment(ref attempts); });
                 var error = await Assert.ThrowsAsync<IOException>(() => updater.Apply(target, manifest, manifest.Files.Where(f => f.Path == "Data/Speech.vdf").ToList(), progress, CancellationToken.None));
                 Assert.Contains("SHA-256", error.Message);
                 Assert.Equal(2, attempts);
                 Assert.False(File.Exists(Path.Combine(target, "Data", "Speech.vdf")));
+            }
+        }
+
+        // The updater part's copy of Updater: a stale .part is downloaded anew on the first try, and a
+        // cancel ends a download that the server has stopped sending.
+        [Fact]
+        public async Task UpdaterCopyReplacesStalePartAndCancelsStalledRead()
+        {
+            string target = Stand.Folder();
+            int udp, retries = 0;
+            using (var host = Stand.Hosting(Source(), out udp))
+            using (var updater = new Copy.Updater(new Copy.LauncherConfig { ManifestUrl = host.Root + "manifest.json", AllowLocalHttp = true }))
+            {
+                var manifest = await updater.Fetch(CancellationToken.None);
+                var file = manifest.Files.Single(f => f.Path == "Data/Speech.vdf");
+                Stand.Write(target, ".raven-cache/" + file.Sha256 + ".part", Stand.Bytes(1000, 9));
+                var progress = new Progress<Copy.UpdateProgress>(p => { if (p.Stage.StartsWith("Повтор")) Interlocked.Increment(ref retries); });
+                await updater.Apply(target, manifest, new[] { file }.ToList(), progress, CancellationToken.None);
+                Assert.Equal(0, retries);
+                Assert.Equal(file.Sha256, SafeFiles.Hash(Path.Combine(target, "Data", "Speech.vdf"), CancellationToken.None));
+
+                var stalled = new TcpListener(IPAddress.Loopback, 0);
+                stalled.Start();
+                _ = Task.Run(async () =>
+                {
+                    using (var client = await stalled.AcceptTcpClientAsync())
+                    {
+                        var stream = client.GetStream();
+                        await stream.ReadAsync(new byte[4096], 0, 4096);
+                        byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + file.Size + "\r\n\r\n");
+                        await stream.WriteAsync(head, 0, head.Length);
+                        await stream.WriteAsync(new byte[1000], 0, 1000);
+                        await Task.Delay(20000);
+                    }
+                });
+                manifest.BaseUrl = "http://127.0.0.1:" + ((IPEndPoint)stalled.LocalEndpoint).Port + "/";
+                using (var cancel = new CancellationTokenSource(1000))
+                {
+                    var apply = updater.Apply(Stand.Folder(), manifest, new[] { file }.ToList(), null, cancel.Token);
+                    Assert.Same(apply, await Task.WhenAny(apply, Task.Delay(15000)));
+                    await Assert.ThrowsAnyAsync<OperationCanceledException>(() => apply);
+                }
+                stalled.Stop();
             }
         }
 
@@ -172,11 +219,11 @@ namespace SelviRo.Tests
             Assert.Contains("32-бит", error.Message);
         }
 
-        sealed class Progress : IProgress<UpdateProgress>
+        sealed class Progress<T> : IProgress<T>
         {
-            readonly Action<UpdateProgress> report;
-            public Progress(Action<UpdateProgress> report) { this.report = report; }
-            public void Report(UpdateProgress value) { report(value); }
+            readonly Action<T> report;
+            public Progress(Action<T> report) { this.report = report; }
+            public void Report(T value) { report(value); }
         }
     }
 }

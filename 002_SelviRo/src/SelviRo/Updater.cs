@@ -195,14 +195,15 @@ namespace SelviRo {
         }
         private async Task Download(Uri url, ClientFile file, string part, long done, long total, int index, int count, IProgress<UpdateProgress> progress, CancellationToken token) {
             // With offset fixed at 0, the free-space check always requires the full file size on
-            // the drive holding the part file.
+            // the drive holding the part file, and a part left from an earlier attempt is overwritten.
             long offset = 0; DriveInfo drive = new DriveInfo(Path.GetPathRoot(part)); if (drive.AvailableFreeSpace < (offset == 0 ? file.Size : 64*1024*1024)) throw new IOException("Недостаточно свободного места.");
             using (CancellationTokenSource stall = CancellationTokenSource.CreateLinkedTokenSource(token)) using (HttpResponseMessage response = await net.Get(url, offset, stall.Token)) using (Stream input = await response.Content.ReadAsStreamAsync())
-            using (FileStream output = new FileStream(part, FileMode.Append, FileAccess.Write, FileShare.None, 128 * 1024, true)) {
+            using (stall.Token.Register(input.Dispose))
+            using (FileStream output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true)) {
                 byte[] buffer = new byte[128 * 1024]; int transferred;
-                // Each read re-arms a 30-second timer on the linked token, so a stalled connection
-                // cancels the download and counts as a retriable failure.
-                while ((transferred = await System.Threading.Tasks.Task.Run(() => { stall.CancelAfter(30000); return input.Read(buffer,0,buffer.Length); }, stall.Token)) > 0) {
+                // Each read re-arms a 30-second timer on the linked token. When it fires, the input
+                // is disposed so a blocked read ends, and the download counts as a retriable failure.
+                while ((transferred = await System.Threading.Tasks.Task.Run(() => { stall.CancelAfter(30000); try { return input.Read(buffer,0,buffer.Length); } catch when (stall.IsCancellationRequested) { throw new OperationCanceledException(stall.Token); } }, stall.Token)) > 0) {
                     stall.Token.ThrowIfCancellationRequested(); await output.WriteAsync(buffer, 0, transferred); done += transferred;
                     if (progress != null) progress.Report(new UpdateProgress("Скачивание", file.Path, done, total, index, count));
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -56,6 +57,33 @@ namespace SelviRo.Tests
                 login.Restore(session);
                 await Assert.ThrowsAsync<InvalidOperationException>(() => login.Profile(CancellationToken.None));
                 Assert.Null(login.Session);
+            }
+            // A new sign-in whose poll the service refuses leaves the session that is signed in.
+            using (var service = new HttpListener())
+            {
+                string root = "http://127.0.0.1:" + Stand.FreePort() + "/";
+                service.Prefixes.Add(root);
+                service.Start();
+                var answers = Task.Run(async () =>
+                {
+                    for (int i = 0; i < 2; i++)
+                    {
+                        var context = await service.GetContextAsync();
+                        bool start = context.Request.Url.AbsolutePath.EndsWith("/start");
+                        byte[] body = Encoding.UTF8.GetBytes(start ? Stand.Serialize(new AuthFlow { RequestId = "r", PollSecret = "s", BrowserUrl = root + "auth" }) : "{}");
+                        context.Response.StatusCode = start ? 200 : 401;
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                });
+                using (var login = new DiscordLogin(new LauncherConfig { AuthBaseUrl = root, AllowLocalHttp = true }))
+                {
+                    var session = new DiscordSession { SessionToken = "t", DiscordId = DiscordId, Username = "Tester" };
+                    login.Restore(session);
+                    await Assert.ThrowsAsync<InvalidOperationException>(() => login.Login(url => { }, CancellationToken.None));
+                    Assert.Same(session, login.Session);
+                }
+                await answers;
             }
         }
 
@@ -142,6 +170,19 @@ namespace SelviRo.Tests
         {
             Assert.Equal("granted", await Authorize(false));
             await Assert.ThrowsAsync<DiscordDesktopException>(() => Authorize(true));
+            // An app that takes the handshake and never answers it ends in the timeout message.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var client = new TcpClient())
+            {
+                await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (await listener.AcceptTcpClientAsync())
+                {
+                    listener.Stop();
+                    var error = await Assert.ThrowsAsync<DiscordDesktopException>(() => DiscordDesktopLogin.Authorize(client.GetStream(), DiscordId, CancellationToken.None));
+                    Assert.StartsWith("Время входа истекло", error.Message);
+                }
+            }
         }
 
         // L8 against the stand-in: without the Discord app the sign-in asks to open it; with the app
@@ -182,6 +223,15 @@ namespace SelviRo.Tests
                     Assert.Equal("Discord activity acknowledged", presence.Status);
                 }
                 Assert.Equal(Stand.Serialize(DiscordPresence.Activity(false, 0)), Stand.Serialize(app.Activity));
+            }
+            // An app that drops the connection at once is reported in Status.
+            var dropping = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            using (var presence = new DiscordPresence(DiscordId))
+            {
+                await dropping.WaitForConnectionAsync();
+                dropping.Dispose();
+                for (int wait = 0; wait < 30 && presence.Status == null; wait++) await Task.Delay(100);
+                Assert.StartsWith("Discord IPC disconnected", presence.Status);
             }
         }
 

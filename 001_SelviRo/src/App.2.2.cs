@@ -220,7 +220,9 @@ namespace SelviRo
                     var data = (System.Collections.Generic.Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(response);
                     // A missing title or description falls back to defaults. The description is
                     // cut to at most 220 characters.
-                    meta.Text = "YouTube: " + (data["title"] as string ?? "Видео") + "\n" + (data["description"] as string ?? "").Substring(0, Math.Min(220, (data["description"] as string ?? "").Length));
+                    data.TryGetValue("title", out object title); data.TryGetValue("description", out object description);
+                    string text = description as string ?? "";
+                    meta.Text = "YouTube: " + (title as string ?? "Видео") + "\n" + text.Substring(0, Math.Min(220, text.Length));
                 }
             } catch (Exception e) { meta.Text = "YouTube сейчас недоступен: " + e.Message; }
         }

@@ -96,13 +96,14 @@ namespace SelviRo
       // Cancel is disabled from here on, so the ticket request and the game start are not offered
       // for cancellation.
       Get<Button>("Cancel").IsEnabled=false;audio.GameRunning(true);Status("Запуск Gothic II и G2O…");
-      var ticket=config.RequireDiscord?await discord.Ticket(discord.Session.DiscordId,token,settings.LocalDevelopment,connectHost,connectPort):null;
-      int pid=await GameLauncher.Launch(full,config,ticket==null?settings.Nickname:ticket.DiscordId,ticket==null?null:ticket.Ticket,connectHost,connectPort);presence.GameRunning(true);
+      // A failed ticket request or start hands the music back, since no game is running.
+      int pid;try{var ticket=config.RequireDiscord?await discord.Ticket(discord.Session.DiscordId,token,settings.LocalDevelopment,connectHost,connectPort):null;
+      pid=await GameLauncher.Launch(full,config,ticket==null?settings.Nickname:ticket.DiscordId,ticket==null?null:ticket.Ticket,connectHost,connectPort);}catch{audio.GameRunning(false);throw;}presence.GameRunning(true);
       // Any earlier timer is stopped first, so only the latest launched process is polled.
       if(gameTimer!=null)gameTimer.Stop();gameTimer=new DispatcherTimer();gameTimer.Interval=TimeSpan.FromSeconds(3);
       // GetProcessById throws once the process no longer exists. The catch treats that the same as
       // a normal exit.
-      gameTimer.Tick+=(_,__)=>{try{if(Process.GetProcessById(pid).HasExited){gameTimer.Stop();audio.GameRunning(false);presence.GameRunning(false);Status("Сеанс игры завершён.");RefreshLoginButtons();}}catch{gameTimer.Stop();audio.GameRunning(false);presence.GameRunning(false);Status("Сеанс игры завершён.");}};
+      gameTimer.Tick+=(_,__)=>{try{using(var running=Process.GetProcessById(pid))if(running.HasExited){gameTimer.Stop();audio.GameRunning(false);presence.GameRunning(false);Status("Сеанс игры завершён.");RefreshLoginButtons();}}catch{gameTimer.Stop();audio.GameRunning(false);presence.GameRunning(false);Status("Сеанс игры завершён.");}};
       gameTimer.Start();Log("G2O запущен, процесс Gothic II: "+pid+". Подключение к "+connectHost+":"+connectPort);Status("Игра запущена. Подключение к серверу выполняет G2O.");
      }
     }

@@ -290,7 +290,7 @@ namespace SelviRo {
                 launcherVersionText.Text=manifest.Version.Equals(BuildInfo.LauncherVersion,StringComparison.Ordinal)?"Лаунчер актуален: 1.5.2":"Доступна версия "+manifest.Version+", текущая 1.5.2";
                 return manifest.Version.Equals(BuildInfo.LauncherVersion,StringComparison.Ordinal);
             }catch{launcherVersionText.Text="Не удалось проверить версию";return false;}
-            finally{busy=false;versionBusy=false;ApplyVersionGate();}
+            finally{versionBusy=false;ApplyVersionGate();}
         }
         private async Task UpdateLauncher() {
             launcherCurrent=false;selfUpdating=true;busy=true;ApplyStatus("Обновление лаунчера","Загружается новая версия…");progress.Indeterminate=true;

@@ -57,7 +57,8 @@ namespace SelviRo {
               // The handshake reply gets its own 5-second limit inside the 3-minute one, because
               // only the AUTHORIZE step waits for the user.
               ipcLimit.CancelAfter(TimeSpan.FromSeconds(5));
-              using (ipcLimit.Token.Register(pipe.Dispose)) ready = await Receive(pipe, ipcLimit.Token);
+              // Whatever the read fails with once this limit fired is reported as a timeout below.
+              using (ipcLimit.Token.Register(pipe.Dispose)) try { ready = await Receive(pipe, ipcLimit.Token); } catch when (ipcLimit.IsCancellationRequested) { throw new TimeoutException(); }
             }
             if (Value(ready, "evt") != "READY" || Value(ready, "cmd") != "DISPATCH") throw new DiscordDesktopException("Приложение Discord не готово. Перезапустите Discord и повторите вход.");
             string nonce = Guid.NewGuid().ToString("N");
@@ -77,9 +78,9 @@ namespace SelviRo {
             // Caller cancellation is checked first so it surfaces as cancellation rather than as a
             // timeout message, even though both dispose the pipe.
             if (token.IsCancellationRequested) throw new OperationCanceledException(token);
-            // A disposed pipe means one of the timers fired, so ObjectDisposedException is
-            // reported as an expired sign-in, not as a fault.
-            if (limit.IsCancellationRequested || error is ObjectDisposedException) throw new DiscordDesktopException("Время входа истекло. Повторите вход через приложение Discord.");
+            // A disposed pipe means one of the timers fired, so ObjectDisposedException and the
+            // handshake's TimeoutException are reported as an expired sign-in, not as a fault.
+            if (limit.IsCancellationRequested || error is ObjectDisposedException || error is TimeoutException) throw new DiscordDesktopException("Время входа истекло. Повторите вход через приложение Discord.");
             throw;
           }
         }

@@ -31,9 +31,9 @@ namespace SelviRo
                 using (HttpResponseMessage response = await client.SendAsync(request, token))
                 {
                     if (!response.IsSuccessStatusCode) {
-                        // A 401 drops the current session so later calls require a new login, and
-                        // the error is still thrown.
-                        if (response.StatusCode == HttpStatusCode.Unauthorized) Session = null;
+                        // A 401 for the current session's token drops that session so later calls
+                        // require a new login, and the error is still thrown.
+                        if (response.StatusCode == HttpStatusCode.Unauthorized && Session != null && Session.SessionToken == bearer) Session = null;
                         if (response.StatusCode == HttpStatusCode.UpgradeRequired) throw new InvalidOperationException("Лаунчер устарел. Скачайте актуальный лаунчер PelviVik в сообществе сервера.");
                         if ((int)response.StatusCode == 429) throw new InvalidOperationException("Слишком много запросов к сервису. Подождите одну минуту и повторите попытку.");
                         throw new InvalidOperationException("Сервис Discord отклонил запрос (HTTP " + (int)response.StatusCode + "). Выполните вход заново; владелец должен проверить настройки сервиса.");
@@ -56,7 +56,7 @@ namespace SelviRo
                 using (HttpResponseMessage response = await client.SendAsync(request, token))
                 {
                     if (!response.IsSuccessStatusCode) {
-                        if (response.StatusCode == HttpStatusCode.Unauthorized) Session = null;
+                        if (response.StatusCode == HttpStatusCode.Unauthorized && Session != null && Session.SessionToken == bearer) Session = null;
                         if ((int)response.StatusCode == 429) throw new InvalidOperationException("Слишком много запросов к сервису. Подождите одну минуту и повторите попытку.");
                         throw new InvalidOperationException("Сервис Discord отклонил запрос (HTTP " + (int)response.StatusCode + "). Выполните вход заново; владелец должен проверить настройки сервиса.");
                     }

@@ -185,8 +185,9 @@ namespace SelviRo
                             readTask = Frame(stream);
                         }
                     }
-                    catch (Exception)
+                    catch (Exception error)
                     {
+                        Status = "Discord IPC disconnected: " + error.Message;
                     }
                 }
                 finally

@@ -29,7 +29,7 @@ namespace SelviRo
         /// <summary>
         /// Stop rather than Pause, so music restarts from the beginning afterwards.
         /// </summary>
-        public void GameRunning(bool value) { inGame = value; if (inGame) { music.Stop(); click.Stop(); } }
+        public void GameRunning(bool value) { inGame = value; if (inGame) { music.Stop(); click.Stop(); } else if (enabled && !inVideo) music.Play(); }
         /// <summary>
         /// Rewinds so rapid clicks replay from the start.
         /// </summary>

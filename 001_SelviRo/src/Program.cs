@@ -136,11 +136,18 @@ public partial class App {
         Get<Button>("Cancel").IsEnabled = false;
         audio.GameRunning(true);
         Status("Запуск Gothic II и G2O…");
-        LaunchTicket ticket = config.RequireDiscord
-          ? await discord.Ticket(discord.Session.DiscordId, ct, settings.LocalDevelopment, host, port)
-          : null;
-        int pid = await GameLauncher.Launch(root, config, ticket == null ? settings.Nickname : ticket.DiscordId,
-          ticket == null ? null : ticket.Ticket, host, port);
+        int pid;
+        try {
+          LaunchTicket ticket = config.RequireDiscord
+            ? await discord.Ticket(discord.Session.DiscordId, ct, settings.LocalDevelopment, host, port)
+            : null;
+          pid = await GameLauncher.Launch(root, config, ticket == null ? settings.Nickname : ticket.DiscordId,
+            ticket == null ? null : ticket.Ticket, host, port);
+        } catch {
+          // No game was started, so the music is handed back.
+          audio.GameRunning(false);
+          throw;
+        }
         presence.GameRunning(true);
         // Stop any earlier timer so only one poll watches a game process.
         if (gameTimer != null) gameTimer.Stop();
@@ -149,8 +156,8 @@ public partial class App {
         // HasExited.
         gameTimer.Tick += (s, e) => {
           try {
-            var p = Process.GetProcessById(pid);
-            if (p.HasExited) { audio.GameRunning(false); presence.GameRunning(false); gameTimer.Stop(); }
+            using (var p = Process.GetProcessById(pid))
+              if (p.HasExited) { audio.GameRunning(false); presence.GameRunning(false); gameTimer.Stop(); }
           } catch { audio.GameRunning(false); presence.GameRunning(false); gameTimer.Stop(); }
         };
         gameTimer.Start();

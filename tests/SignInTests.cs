@@ -225,7 +225,7 @@ namespace SelviRo.Tests
                 Assert.Equal(Stand.Serialize(DiscordPresence.Activity(false, 0)), Stand.Serialize(app.Activity));
             }
             // An app that drops the connection at once is reported in Status.
-            var dropping = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            var dropping = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             using (var presence = new DiscordPresence(DiscordId))
             {
                 await dropping.WaitForConnectionAsync();

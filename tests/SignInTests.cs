@@ -224,8 +224,12 @@ namespace SelviRo.Tests
                 }
                 Assert.Equal(Stand.Serialize(DiscordPresence.Activity(false, 0)), Stand.Serialize(app.Activity));
             }
-            // An app that drops the connection at once is reported in Status.
-            var dropping = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            // An app that drops the connection at once is reported in Status. Its pipe opens once the
+            // stand-in's last connection has closed.
+            NamedPipeServerStream dropping = null;
+            for (int wait = 0; dropping == null; wait++)
+                try { dropping = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous); }
+                catch (UnauthorizedAccessException) when (wait < 50) { await Task.Delay(100); }
             using (var presence = new DiscordPresence(DiscordId))
             {
                 await dropping.WaitForConnectionAsync();

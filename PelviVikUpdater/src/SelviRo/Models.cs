@@ -57,22 +57,22 @@ return m!=null&&m.Schema==1&&m.Path=="dxgi.dll"&&m.Size>0&&Regex.IsMatch(m.Sha25
 /// DivineReShade.dll must hash to the constant.
 /// </summary>
 public static bool IsPinnedRuntimeEnabled(string root,CancellationToken token){
- const string dinoShim="538998f66c0197adcdeadfe8e5ea19dd6ca3253e40399476d291f385ce518b88";
- string p=SafeFiles.Under(root,"System/dxgi.dll"),concrete=SafeFiles.Under(root,"System/DivineReShade.dll"),d3d=SafeFiles.Under(root,"System/d3d11.dll");
+ const string legacyRuntimeHash="538998f66c0197adcdeadfe8e5ea19dd6ca3253e40399476d291f385ce518b88";
+ string dxgi=SafeFiles.Under(root,"System/dxgi.dll"),reshade=SafeFiles.Under(root,"System/DivineReShade.dll"),d3d11=SafeFiles.Under(root,"System/d3d11.dll");
  // Even an empty directory with this name counts as present and disables the runtime.
- if(File.Exists(d3d)||Directory.Exists(d3d))return false;
- if(!File.Exists(p))return false;
- string actual=SafeFiles.Hash(p,token);
+ if(File.Exists(d3d11)||Directory.Exists(d3d11))return false;
+ if(!File.Exists(dxgi))return false;
+ string actual=SafeFiles.Hash(dxgi,token);
  // A directory named DivineReShade.dll does not take this branch. It then fails the File.Exists
  // check below, so the result is false.
- if(!File.Exists(concrete)&&!Directory.Exists(concrete)){
-  GraphicsRuntimeManifest lead=GraphicsRuntimeManifest.LoadEmbedded();
-  return string.Equals(actual,dinoShim,StringComparison.OrdinalIgnoreCase)||(lead!=null&&lead.Matches(p,token));
+ if(!File.Exists(reshade)&&!Directory.Exists(reshade)){
+  GraphicsRuntimeManifest runtime=GraphicsRuntimeManifest.LoadEmbedded();
+  return string.Equals(actual,legacyRuntimeHash,StringComparison.OrdinalIgnoreCase)||(runtime!=null&&runtime.Matches(dxgi,token));
  }
  GraphicsShimManifest m=LoadEmbedded();
  // Hashing the second file is the last check, so it only runs once the cheaper size and hash
  // checks on dxgi.dll have passed.
- return m!=null&&File.Exists(concrete)&&new FileInfo(p).Length==m.Size&&string.Equals(actual,m.Sha256,StringComparison.OrdinalIgnoreCase)&&string.Equals(SafeFiles.Hash(concrete,token),dinoShim,StringComparison.OrdinalIgnoreCase);
+ return m!=null&&File.Exists(reshade)&&new FileInfo(dxgi).Length==m.Size&&string.Equals(actual,m.Sha256,StringComparison.OrdinalIgnoreCase)&&string.Equals(SafeFiles.Hash(reshade,token),legacyRuntimeHash,StringComparison.OrdinalIgnoreCase);
 }}
 public class DownloadLink {
 public string Title;
@@ -305,8 +305,7 @@ public static bool IsRuntimeLog(string path){
 // ignores case, and only '/' separates segments.
 if(string.IsNullOrEmpty(path))return false;string lower=path.ToLowerInvariant();var parts=lower.Split(new[]{'/'});
 if(parts.Any(part=>part=="logs"))return true;
-string name=parts[parts.Length-1];bool generic=name=="log.txt"||name.EndsWith("_log.txt")||name.EndsWith(".log")||name.Contains(".log.");
-return generic;
+string name=parts[parts.Length-1];return name=="log.txt"||name.EndsWith("_log.txt")||name.EndsWith(".log")||name.Contains(".log.");
 }
 /// <summary>
 /// These user-editable settings files are written only when absent, so updates keep local edits.

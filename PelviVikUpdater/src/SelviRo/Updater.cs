@@ -20,13 +20,13 @@ namespace SelviRo {
             HashSet<string> paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase); long total = 0;
             foreach (ClientFile file in manifest.Files) {
                 if (file == null) throw new InvalidDataException("Пустая запись файла."); SafeFiles.Relative(file.Path);
-                string pinned_hash = null;
+                string pinnedHash = null;
                 switch (file.Path.ToLowerInvariant()) {
-                    case "system/gothic2.exe": pinned_hash = "0655b4811e008a353ce372fde463ef00b6101f3e89be850e2f14980140447c7f"; break;
-                    case "system/wsock32.dll": pinned_hash = "a28153975f0328b9d4f77648ea500fa788fcc581c322793d7f9f6560e716fd5c"; break;
-                    case "multiplayer/version/0.3.9.dll": pinned_hash = "7f6743e97c214002b48bb4b944a0daf66f6a2566a7608d52335b5cdb144ffab4"; break;
+                    case "system/gothic2.exe": pinnedHash = "0655b4811e008a353ce372fde463ef00b6101f3e89be850e2f14980140447c7f"; break;
+                    case "system/wsock32.dll": pinnedHash = "a28153975f0328b9d4f77648ea500fa788fcc581c322793d7f9f6560e716fd5c"; break;
+                    case "multiplayer/version/0.3.9.dll": pinnedHash = "7f6743e97c214002b48bb4b944a0daf66f6a2566a7608d52335b5cdb144ffab4"; break;
                 }
-                if (pinned_hash != null && !string.Equals(pinned_hash, file.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("G2O binary does not match the pinned version: " + file.Path);
+                if (pinnedHash != null && !string.Equals(pinnedHash, file.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("G2O binary does not match the pinned version: " + file.Path);
                 if (!paths.Add(file.Path) || file.Size < 0 || file.Sha256 == null || !Regex.IsMatch(file.Sha256, "^[a-fA-F0-9]{64}$")) throw new InvalidDataException("Некорректная запись файла: " + file.Path);
                 total = checked(total + file.Size);
             }
@@ -41,8 +41,7 @@ namespace SelviRo {
         }
         public async Task<ReleaseManifest> Fetch(CancellationToken token) {
             if (string.IsNullOrWhiteSpace(config.ManifestUrl)) throw new InvalidOperationException("Администратор ещё не задал ManifestUrl в launcher.json. См. README.md.");
-            string manifest_text = await net.Text(new Uri(config.ManifestUrl), token, true);
-            ReleaseManifest parsed = Json.Parse<ReleaseManifest>(manifest_text);
+            ReleaseManifest parsed = Json.Parse<ReleaseManifest>(await net.Text(new Uri(config.ManifestUrl), token, true));
             Validate(parsed, config.AllowLocalHttp);
             return parsed;
         }

@@ -59,7 +59,7 @@ namespace SelviRo
             if (busy || graphicsBusy || loginBusy || workStarting || selfUpdating) return;
             var modeBox = Get<ComboBox>("GraphicsMode");
             if (modeBox.SelectedIndex < 0) return;
-            bool compatibility = modeBox.SelectedIndex == 1;
+            bool reshade = modeBox.SelectedIndex == 1;
             string root = EffectiveGraphicsRoot();
             graphicsBusy = true;
             SetBusy(true);
@@ -71,7 +71,7 @@ namespace SelviRo
             Get<TextBlock>("GraphicsInfo").Text = "Установка графики. Дождитесь завершения.";
             try
             {
-                string message = await GraphicsSettings.ApplyAsync(root, compatibility);
+                string message = await GraphicsSettings.ApplyAsync(root, reshade);
                 Log(message); Status(message); RefreshGraphicsSettings();
                 Get<TextBlock>("GraphicsInfo").Text = message;
             }

@@ -53,20 +53,20 @@ namespace SelviRo
     else {using(var net=new Net(config.AllowLocalHttp)){var news=Json.Parse<NewsFeed>(await net.Text(new Uri(config.NewsUrl),token,true));if(news==null||news.Server==null)throw new IOException("Адрес публичного сервера недоступен.");ApplyServerSettings(news.Server);}}
     // Link checks run on both the folder and the lock path before the lock file is opened or
     // created.
-    string full=dir;SafeFiles.NoLinks(full);string lockPath=System.IO.Path.Combine(full,".raven-update.lock");SafeFiles.NoLinks(lockPath);
+    SafeFiles.NoLinks(dir);string lockPath=System.IO.Path.Combine(dir,".raven-update.lock");SafeFiles.NoLinks(lockPath);
     // FileShare.None makes a second launcher working on the same folder fail here instead of
     // writing the same files at the same time. The lock is held until the updater block ends.
     using(var lockStream=new FileStream(lockPath,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))
     using(var updater=new Updater(config)) {
      if(string.IsNullOrWhiteSpace(config.ManifestUrl)) {
-      GameLauncher.ValidateInstall(full);
+      GameLauncher.ValidateInstall(dir);
       Get<ProgressBar>("Progress").Value=100;Get<TextBlock>("ProgressPercent").Text="100%";Get<TextBlock>("ProgressDetail").Text="Установка G2O найдена · онлайн-манифест не задан";
       Get<TextBlock>("VersionLabel").Text="G2O установлен";Get<TextBlock>("PlayText").Text="ИГРАТЬ";Status("Локальная установка G2O готова к запуску.");
      } else {
       Get<ProgressBar>("Progress").IsIndeterminate=true;Status("Получение списка актуальных файлов…");
       var manifest=await updater.Fetch(token);Get<ProgressBar>("Progress").IsIndeterminate=false;
       resourceManifestSnapshot=ManifestSnapshot(config.ManifestUrl,manifest);
-      List<ClientFile> missing=await updater.Check(full,manifest,p,token);
+      List<ClientFile> missing=await updater.Check(dir,manifest,p,token);
       Log($"Версия {manifest.Version}: проверено {manifest.Files.Count}, требуется загрузить {missing.Count} ({Size(missing.Sum(f=>f.Size))}).");
       // A check without play only reports the missing files and returns. Downloading happens only
       // when play is requested.
@@ -77,10 +77,10 @@ namespace SelviRo
        return;
       }
       if(missing.Count>0) {
-       Get<TextBlock>("PlayText").Text="ЗАГРУЗКА";await updater.Apply(full,manifest,missing,p,token);
+       Get<TextBlock>("PlayText").Text="ЗАГРУЗКА";await updater.Apply(dir,manifest,missing,p,token);
        // A second full check must find nothing missing. Any file still differing after Apply fails
        // the whole run.
-       var left=await updater.Check(full,manifest,p,token);if(left.Count>0)throw new IOException("Проверка после обновления не пройдена.");
+       var left=await updater.Check(dir,manifest,p,token);if(left.Count>0)throw new IOException("Проверка после обновления не пройдена.");
       }
       Get<ProgressBar>("Progress").Value=100;Get<TextBlock>("ProgressPercent").Text="100%";Get<TextBlock>("ProgressDetail").Text="Все файлы проверены · версия "+manifest.Version;
       Get<TextBlock>("VersionLabel").Text="АКТУАЛЕН  ·  "+manifest.Version;Get<TextBlock>("PlayText").Text="ИГРАТЬ";Status("Клиент проверен. Версия "+manifest.Version+".");
@@ -98,7 +98,7 @@ namespace SelviRo
       Get<Button>("Cancel").IsEnabled=false;audio.GameRunning(true);Status("Запуск Gothic II и G2O…");
       // A failed ticket request or start hands the music back, since no game is running.
       int pid;try{var ticket=config.RequireDiscord?await discord.Ticket(discord.Session.DiscordId,token,settings.LocalDevelopment,connectHost,connectPort):null;
-      pid=await GameLauncher.Launch(full,config,ticket==null?settings.Nickname:ticket.DiscordId,ticket==null?null:ticket.Ticket,connectHost,connectPort);}catch{audio.GameRunning(false);throw;}presence.GameRunning(true);
+      pid=await GameLauncher.Launch(dir,config,ticket==null?settings.Nickname:ticket.DiscordId,ticket==null?null:ticket.Ticket,connectHost,connectPort);}catch{audio.GameRunning(false);throw;}presence.GameRunning(true);
       // Any earlier timer is stopped first, so only the latest launched process is polled.
       if(gameTimer!=null)gameTimer.Stop();gameTimer=new DispatcherTimer();gameTimer.Interval=TimeSpan.FromSeconds(3);
       // GetProcessById throws once the process no longer exists. The catch treats that the same as

@@ -75,8 +75,7 @@ void PopulateSiteLinks(){
     // Nothing is built until BuildSiteContentUi has created the panel.
     if(dynamicSocials==null)return;dynamicSocials.Children.Clear();
     // Null links and links without an https URL are skipped.
-    foreach(SocialLink link0 in config.Links.Where(delegate(SocialLink l){return l!=null&&Https(l.Url);})){
-        SocialLink link=link0;
+    foreach(SocialLink link in config.Links.Where(delegate(SocialLink l){return l!=null&&Https(l.Url);})){
         Grid grid=new Grid();grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(32)});grid.ColumnDefinitions.Add(new ColumnDefinition());
         // Unknown types get the arrow badge and the same orange tone as boosty.
         string badge=link.Type=="youtube"?"YT":link.Type=="vk"?"VK":link.Type=="boosty"?"B":link.Type=="discord"?"DS":"↗";
@@ -89,8 +88,8 @@ void PopulateSiteLinks(){
 }
 void PopulateDownloads(){ScrollViewer page=Get<ScrollViewer>("LinksPage");if(page==null)return;StackPanel stack=new StackPanel{Margin=new Thickness(28)};
     stack.Children.Add(new TextBlock{Text="Альтернативная загрузка",FontFamily=new FontFamily("Georgia"),FontSize=29});
-    foreach(DownloadLink item0 in config.DownloadLinks.Where(delegate(DownloadLink l){return l!=null;})){
-        DownloadLink item=item0;StackPanel card=new StackPanel();card.Children.Add(new TextBlock{Text=Short(item.Title,160),FontFamily=new FontFamily("Georgia"),FontSize=21,TextWrapping=TextWrapping.Wrap});
+    foreach(DownloadLink item in config.DownloadLinks.Where(delegate(DownloadLink l){return l!=null;})){
+        StackPanel card=new StackPanel();card.Children.Add(new TextBlock{Text=Short(item.Title,160),FontFamily=new FontFamily("Georgia"),FontSize=21,TextWrapping=TextWrapping.Wrap});
         card.Children.Add(GameLabel(Short(item.Description,500),13));
         // The button is disabled unless the URL is https, so the click handler only opens https
         // links.
@@ -105,7 +104,7 @@ void PopulateDevBlog(){
     // The placeholder depends on the raw count. Items that CleanNews turns into null are dropped
     // without it.
     if(config.DevBlog.Count==0)stack.Children.Add(GameLabel("Здесь появятся дневники разработки и изменения сервера.",14));
-    foreach(NewsItem item0 in config.DevBlog.Select(CleanNews).Where(delegate(NewsItem n){return n!=null;}))stack.Children.Add(NewsCard(item0));
+    foreach(NewsItem item in config.DevBlog.Select(CleanNews).Where(delegate(NewsItem n){return n!=null;}))stack.Children.Add(NewsCard(item));
 }
 Border NewsCard(NewsItem item){
     Grid grid=new Grid{Background=new SolidColorBrush(Color.FromRgb(16,10,11))};string image=SiteImage(item.BackgroundUrl);

@@ -50,7 +50,7 @@ public partial class App {
       return;
     }
     // Early returns above happen before the token source exists. From here on, the finally
-    // disposes it and clears busy on every path, including the returns at 95 and 114.
+    // disposes it and clears busy on every path, including the returns further down.
     SetBusy(true); cancellation = new CancellationTokenSource(); var ct = cancellation.Token;
     Get<TextBlock>("ProgressPercent").Text = "…";
     Get<TextBlock>("ProgressDetail").Text = "Получение списка файлов";

@@ -244,15 +244,15 @@ namespace SelviRo
         public static string Under(string root, string relative)
         {
             Relative(relative);
-            string base_ = Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            string path = Path.GetFullPath(Path.Combine(base_, relative.Replace('/', Path.DirectorySeparatorChar)));
-            // The trailing separator on base_ stops a sibling folder such as "Game2" from passing
+            string prefix = Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            string path = Path.GetFullPath(Path.Combine(prefix, relative.Replace('/', Path.DirectorySeparatorChar)));
+            // The trailing separator on prefix stops a sibling folder such as "Game2" from passing
             // the prefix check for "Game".
-            if (!path.StartsWith(base_, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Путь вне папки игры.");
+            if (!path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Путь вне папки игры.");
             // Every existing component from the root down to the target is checked for reparse
             // points, so a junction cannot send the write outside the game folder after the string
             // check.
-            NoLinks(base_.TrimEnd('\\', '/')); string current = base_;
+            NoLinks(prefix.TrimEnd('\\', '/')); string current = prefix;
             foreach (string part in relative.Split('/')) { current = Path.Combine(current, part); NoLinks(current); }
             return path;
         }

@@ -37,12 +37,12 @@ namespace SelviRo
         public static void Validate(ReleaseManifest manifest)
         {
             if (manifest == null || manifest.SchemaVersion != 1 || !Regex.IsMatch(manifest.Version ?? "", @"\A\d{1,4}\.\d{1,4}\.\d{1,4}\z") || manifest.Files == null || manifest.Files.Count != Files.Length) throw new IOException("Некорректная версия лаунчера на сайте.");
-            var baseUri = Uri.TryCreate(manifest.BaseUrl, UriKind.Absolute, out var u);
+            var absolute = Uri.TryCreate(manifest.BaseUrl, UriKind.Absolute, out var u);
             bool mirrorMatches = manifest.BaseUrl == MirrorBaseUrl(manifest.Version) || manifest.BaseUrl == BackupMirrorBaseUrl(manifest.Version);
             // The base URL must be plain HTTPS with no port, user info, query or fragment. It must
             // be either the site under /releases/.../ or exactly one of the two mirror release
             // folders for this version.
-            if (!baseUri || u.Scheme != Uri.UriSchemeHttps || !u.IsDefaultPort || u.UserInfo != "" || u.Query != "" || u.Fragment != "" || ((u.Host != "updates.example" || !u.AbsolutePath.StartsWith("/releases/") || !u.AbsolutePath.EndsWith("/")) && !mirrorMatches)) throw new IOException("Неверный адрес обновления лаунчера.");
+            if (!absolute || u.Scheme != Uri.UriSchemeHttps || !u.IsDefaultPort || u.UserInfo != "" || u.Query != "" || u.Fragment != "" || ((u.Host != "updates.example" || !u.AbsolutePath.StartsWith("/releases/") || !u.AbsolutePath.EndsWith("/")) && !mirrorMatches)) throw new IOException("Неверный адрес обновления лаунчера.");
             var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase); long total = 0;
             foreach (var file in manifest.Files)
             {
@@ -188,7 +188,7 @@ namespace SelviRo
             // download are not copied. The backup folder sits inside the stage, so it stays where
             // the error message points.
             CheckStaged(stage, manifest); SafeFiles.NoLinks(target); string backup=Path.Combine(stage,"backup"); Directory.CreateDirectory(backup);
-            var temporary=new List<string>(); var existingFiles=new HashSet<string>();
+            var written=new List<string>(); var existingFiles=new HashSet<string>();
             // Backups are taken for every file before any file is overwritten. Only files that
             // already existed are recorded, so the rollback can tell which files to restore and
             // which to delete.
@@ -198,14 +198,14 @@ namespace SelviRo
                 // The path is added to the list before the copy, so a copy that fails midway is
                 // still rolled back. The target is then checked again against the manifest, so any
                 // size, hash or version mismatch after copying also triggers the rollback.
-                foreach(var item in manifest.Files){string dst=FilePath(target,item.Path);Directory.CreateDirectory(Path.GetDirectoryName(dst));temporary.Add(item.Path);File.Copy(FilePath(stage,item.Path),dst,true);}                CheckStaged(target,manifest);
+                foreach(var item in manifest.Files){string dst=FilePath(target,item.Path);Directory.CreateDirectory(Path.GetDirectoryName(dst));written.Add(item.Path);File.Copy(FilePath(stage,item.Path),dst,true);}                CheckStaged(target,manifest);
             }
             catch
             {
                 // Restores in reverse copy order. The item whose copy threw is already in the
                 // list, so a partly written file is also put back from backup or deleted. Errors
                 // per file are swallowed so one failed restore does not stop the rest.
-                foreach(var item in temporary.AsEnumerable().Reverse()){string dst=FilePath(target,item);try{if(existingFiles.Contains(item))File.Copy(FilePath(backup,item),dst,true);else if(File.Exists(dst))File.Delete(dst);}catch{}}
+                foreach(var item in written.AsEnumerable().Reverse()){string dst=FilePath(target,item);try{if(existingFiles.Contains(item))File.Copy(FilePath(backup,item),dst,true);else if(File.Exists(dst))File.Delete(dst);}catch{}}
                 throw new IOException("Обновление не установлено. Резервная копия: "+backup);
             }
         }

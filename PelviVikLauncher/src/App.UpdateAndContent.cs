@@ -43,7 +43,7 @@ namespace SelviRo
                 launcherRelease = release;
                 // Only exact equality with the built-in version counts as current. Any other
                 // published version, newer or older, marks the launcher as outdated.
-                launcherCurrent = release.Version == "1.5.2";
+                launcherCurrent = release.Version == LauncherRelease.Version;
                 launcherVersionText.Text = launcherCurrent ? "Лаунчер 1.5.2 · актуален" : "Требуется лаунчер " + release.Version + " (установлен 1.5.2)";
                 launcherUpdateButton.Content = launcherCurrent ? "Проверить версию" : "Обновить лаунчер";
             }
@@ -136,8 +136,8 @@ namespace SelviRo
                 // lastContent is set only after the UI applies the feed. A feed skipped on the UI
                 // thread is applied again on the next refresh.
                 if (raw == lastContent) return;
-                var news = feed.News.Select(provenance => CleanNews(provenance)).Where(n => n != null).ToList();
-                var blog = feed.DevBlog.Select(provenance2 => CleanNews(provenance2)).Where(nb => nb != null).ToList();
+                var news = feed.News.Select(CleanNews).Where(item => item != null).ToList();
+                var blog = feed.DevBlog.Select(CleanNews).Where(item => item != null).ToList();
                 OnUi(() =>
                 {
                     // Checked again on the UI thread because busy or login may have started since

@@ -131,7 +131,7 @@ namespace SelviRo
         public async Task<LaunchTicket> Ticket(string expectedDiscordId, CancellationToken token, bool localDevelopment = false, string serverHost = null, int serverPort = 0)
         {
             DiscordSession called = Session; if (called == null) throw new InvalidOperationException("Сначала выполните вход через Discord."); if (called.DiscordId != expectedDiscordId) throw new IOException("Профиль Discord изменился. Повторите запуск.");
-            var value = await Post<LaunchTicket>("v1/launch", new { protocol = "1.5.2", assetManifest = "2026.10.25.1", clientCore = "0.3.9.3", localDevelopment = localDevelopment, serverHost = serverHost, serverPort = serverPort }, called.SessionToken, token);
+            var value = await Post<LaunchTicket>("v1/launch", new { protocol = LauncherRelease.Version, assetManifest = GameLauncher.LauncherBuild, clientCore = GameLauncher.PinnedVersion, localDevelopment = localDevelopment, serverHost = serverHost, serverPort = serverPort }, called.SessionToken, token);
             // Never honor a stale response if the user logged out or switched accounts mid-flight.
             if (Session != called) throw new IOException("Сессия Discord изменилась. Повторите вход.");
             ValidateTicket(value, called); return value;

@@ -17,22 +17,22 @@ public sealed class LauncherVersionClient : IDisposable {
     private Task<ReleaseManifest> pending;
     private ReleaseManifest cached;
     public LauncherVersionClient(){ net=new Net(false); fetch=(uri,token)=>FetchText(uri,token);
-      endpoints=new[]{"https://updates.example/api/launcher/version","https://mirror.example/launcher/version.json","https://mirror-cdn.example/launcher/version.json"}; }
+      endpoints=new[]{LauncherRelease.Endpoint,LauncherRelease.MirrorEndpoint,"https://mirror-cdn.example/launcher/version.json"}; }
     /// <summary>
     /// Every request goes to fetchText, whatever the URI. Only one endpoint is listed, so there is
     /// no fallback. net stays null, so Dispose does nothing.
     /// </summary>
-    public LauncherVersionClient(Func<CancellationToken,Task<string>> fetchText){ fetch=(uri,token)=>fetchText(token); endpoints=new[]{"https://updates.example/api/launcher/version"}; }
+    public LauncherVersionClient(Func<CancellationToken,Task<string>> fetchText){ fetch=(uri,token)=>fetchText(token); endpoints=new[]{LauncherRelease.Endpoint}; }
     /// <summary>
     /// A null timeout falls back to five seconds per endpoint.
     /// </summary>
-    public LauncherVersionClient(Func<Uri,CancellationToken,Task<string>> fetchText,TimeSpan? timeout=null){ requestTimeout=timeout??TimeSpan.FromSeconds(5); fetch=fetchText; endpoints=new[]{"https://updates.example/api/launcher/version","https://mirror.example/launcher/version.json","https://mirror-cdn.example/launcher/version.json"}; }
+    public LauncherVersionClient(Func<Uri,CancellationToken,Task<string>> fetchText,TimeSpan? timeout=null){ requestTimeout=timeout??TimeSpan.FromSeconds(5); fetch=fetchText; endpoints=new[]{LauncherRelease.Endpoint,LauncherRelease.MirrorEndpoint,"https://mirror-cdn.example/launcher/version.json"}; }
     /// <summary>
     /// Calls made while a check is still running get that same task. A finished check less than 30
     /// seconds old is served from the cache unless force is set. Endpoints are tried in order and
     /// the first manifest that validates wins. The main server comes first.
     /// </summary>
-    public Task<ReleaseManifest> Get(bool force){lock(gate){ if(pending!=null&&!pending.IsCompleted) return pending; else if(!force&&cached!=null&&age.Elapsed<TimeSpan.FromSeconds(30)) return Task.FromResult(cached); return pending=Task.Run(async()=>{ try{ Exception last=null; foreach(var u in endpoints)try{ var endpoint=u; using(var timeout=new CancellationTokenSource(requestTimeout)){ var slow=Task.Run(()=>fetch(new Uri(endpoint),timeout.Token)); var done=await Task.WhenAny(slow,Task.Delay(requestTimeout)).ConfigureAwait(false); if(done!=slow){timeout.Cancel(); slow.ContinueWith(task=>{_=task.Exception;},TaskContinuationOptions.OnlyOnFaulted); throw new TimeoutException("Адрес проверки версии не ответил за пять секунд.");} var json=await slow.ConfigureAwait(false); var parsed=Json.Parse<ReleaseManifest>(json); LauncherRelease.Validate(parsed); lock(gate){cached=parsed;age.Restart();} return parsed; } }catch(Exception e){last=e;} throw new IOException("Не удалось проверить версию на основном сервере и зеркале.",last); }catch{lock(gate){cached=null;age.Reset();}throw;} });}}
+    public Task<ReleaseManifest> Get(bool force){lock(gate){ if(pending!=null&&!pending.IsCompleted) return pending; else if(!force&&cached!=null&&age.Elapsed<TimeSpan.FromSeconds(30)) return Task.FromResult(cached); return pending=Task.Run(async()=>{ try{ Exception last=null; foreach(var endpoint in endpoints)try{ using(var timeout=new CancellationTokenSource(requestTimeout)){ var slow=Task.Run(()=>fetch(new Uri(endpoint),timeout.Token)); var done=await Task.WhenAny(slow,Task.Delay(requestTimeout)).ConfigureAwait(false); if(done!=slow){timeout.Cancel(); slow.ContinueWith(task=>{_=task.Exception;},TaskContinuationOptions.OnlyOnFaulted); throw new TimeoutException("Адрес проверки версии не ответил за пять секунд.");} var json=await slow.ConfigureAwait(false); var parsed=Json.Parse<ReleaseManifest>(json); LauncherRelease.Validate(parsed); lock(gate){cached=parsed;age.Restart();} return parsed; } }catch(Exception e){last=e;} throw new IOException("Не удалось проверить версию на основном сервере и зеркале.",last); }catch{lock(gate){cached=null;age.Reset();}throw;} });}}
     /// <summary>
     /// A body over 64 KiB is rejected. The check runs before each chunk is written, so at most
     /// 65536 bytes are ever buffered.

@@ -47,12 +47,12 @@ namespace SelviRo
    // With it, dxgi.dll must be the shim, and the runtime hash moves to DivineReShade.dll.
    if(!File.Exists(reshade)&&!Directory.Exists(reshade)){
     GraphicsRuntimeManifest runtime=GraphicsRuntimeManifest.LoadEmbedded();
-    return string.Equals(hash,"538998f66c0197adcdeadfe8e5ea19dd6ca3253e40399476d291f385ce518b88",StringComparison.OrdinalIgnoreCase)||runtime!=null&&runtime.Matches(dxgi,token);
+    return string.Equals(hash,GraphicsSettings.LegacyRuntimeHash,StringComparison.OrdinalIgnoreCase)||runtime!=null&&runtime.Matches(dxgi,token);
    }
    GraphicsShimManifest shim=LoadEmbedded();
    // File.Exists is checked here because a folder named DivineReShade.dll also reaches this
    // branch.
-   return shim!=null&&File.Exists(reshade)&&new FileInfo(dxgi).Length==shim.Size&&string.Equals(hash,shim.Sha256,StringComparison.OrdinalIgnoreCase)&&string.Equals(SafeFiles.Hash(reshade,token),"538998f66c0197adcdeadfe8e5ea19dd6ca3253e40399476d291f385ce518b88",StringComparison.OrdinalIgnoreCase);
+   return shim!=null&&File.Exists(reshade)&&new FileInfo(dxgi).Length==shim.Size&&string.Equals(hash,shim.Sha256,StringComparison.OrdinalIgnoreCase)&&string.Equals(SafeFiles.Hash(reshade,token),GraphicsSettings.LegacyRuntimeHash,StringComparison.OrdinalIgnoreCase);
   }
  }
 

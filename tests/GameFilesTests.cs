@@ -29,7 +29,7 @@ namespace SelviRo.Tests
             return source;
         }
 
-        // L4/L5: check finds missing and changed files, apply brings them, a second check finds none;
+        // Check finds missing and changed files, apply brings them, a second check finds none;
         // an unchanged size and write time reuse the verification cache, settings are installed only if missing.
         [Fact]
         public async Task CheckAndApplyAgainstHosting()
@@ -139,7 +139,7 @@ namespace SelviRo.Tests
             }
         }
 
-        // L6: a cancelled token stops the check and the download.
+        // A cancelled token stops the check and the download.
         [Fact]
         public async Task CancelStopsCheckAndApply()
         {
@@ -172,7 +172,7 @@ namespace SelviRo.Tests
             Assert.Throws<InvalidDataException>(() => Updater.Validate(manifest, false));
         }
 
-        // L5: the game starts only against the main or the mirror pair, with a well-formed ticket and nickname.
+        // The game starts only against the main or the mirror pair, with a well-formed ticket and nickname.
         [Fact]
         public void BuildArgumentsAcceptsOnlyMainOrMirrorPair()
         {

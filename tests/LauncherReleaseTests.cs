@@ -15,7 +15,7 @@ namespace SelviRo.Tests
 {
     public class LauncherReleaseTests
     {
-        // U1: the updater installs a staged release over an older launcher, keeps a backup and restarts it.
+        // The updater installs a staged release over an older launcher, keeps a backup and restarts it.
         [Fact]
         public void UpdaterInstallsStagedReleaseAndRestartsLauncher()
         {
@@ -65,7 +65,7 @@ namespace SelviRo.Tests
             Assert.Equal(LauncherRelease.Files, Staged.LauncherRelease.Files);
         }
 
-        // L2: the version check falls back from a failing main endpoint to a mirror.
+        // The version check falls back from a failing main endpoint to a mirror.
         [Fact]
         public async Task VersionClientFallsBackToMirror()
         {
@@ -96,7 +96,7 @@ namespace SelviRo.Tests
                 Assert.Throws<IOException>(() => LauncherRelease.Validate(manifest));
         }
 
-        // L3: a download moves past a corrupt source to the next one and fails only when all fail.
+        // A download moves past a corrupt source to the next one and fails only when all fail.
         [Fact]
         public async Task DownloadFileMovesPastCorruptSource()
         {

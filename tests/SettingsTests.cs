@@ -7,7 +7,7 @@ namespace SelviRo.Tests
 {
     public class SettingsTests
     {
-        // L1: the shipped launcher.json is a valid configuration pointing at this machine.
+        // The shipped launcher.json is a valid configuration pointing at this machine.
         [Fact]
         public void ShippedConfigIsValid()
         {
@@ -18,7 +18,7 @@ namespace SelviRo.Tests
             Assert.Equal(GameLauncher.PinnedVersion, pinned.Version);
         }
 
-        // L18: the connection settings rules.
+        // The connection settings rules.
         [Fact]
         public void ConfigValidateAndManifestSelection()
         {
@@ -33,7 +33,7 @@ namespace SelviRo.Tests
             Assert.Equal("", LauncherConfig.SelectManifestUrl("https://a.example/m.json", ""));
         }
 
-        // L20: the Discord activity shown for the launcher and for a game in progress.
+        // The Discord activity shown for the launcher and for a game in progress.
         [Fact]
         public void PresenceActivityAndPlaytime()
         {
@@ -57,7 +57,7 @@ namespace SelviRo.Tests
             return root;
         }
 
-        // L17: the embedded package extracts in the installer's layout, and the client's mode is read from its files.
+        // The embedded package extracts in the installer's layout, and the client's mode is read from its files.
         [Fact]
         public void ExtractPackageAndInspect()
         {

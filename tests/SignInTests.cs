@@ -18,7 +18,7 @@ namespace SelviRo.Tests
     {
         const string DiscordId = "123456789012345678";
 
-        // L7, L10-L12, L9: browser sign-in confirmed on the service's page, then account, reward,
+        // Browser sign-in confirmed on the service's page, then account, reward,
         // administrator rights, launch ticket and sign-out; a 401 drops the session.
         [Fact]
         public async Task BrowserSignInAndAccountAgainstService()
@@ -101,7 +101,7 @@ namespace SelviRo.Tests
             Assert.Equal(DiscordId, byName.DiscordId);
         }
 
-        // L9: the saved sign-in survives a round trip; anything else reads as no session.
+        // The saved sign-in survives a round trip; anything else reads as no session.
         [Fact]
         public void SavedSessionRoundTripAndGarbage()
         {
@@ -164,7 +164,7 @@ namespace SelviRo.Tests
             }
         }
 
-        // L8: sign-in through the Discord app's pipe.
+        // Sign-in through the Discord app's pipe.
         [Fact]
         public async Task DesktopAuthorizeOverPipe()
         {
@@ -185,7 +185,7 @@ namespace SelviRo.Tests
             }
         }
 
-        // L8 against the stand-in: without the Discord app the sign-in asks to open it; with the app
+        // Against the stand-in: without the Discord app the sign-in asks to open it; with the app
         // serving the pipe it ends with the app's account, which the service then answers for.
         [Fact]
         public async Task DesktopSignInThroughDiscordApp()
@@ -206,7 +206,7 @@ namespace SelviRo.Tests
             }
         }
 
-        // L20: the presence with the configured application id reaches the Discord app.
+        // The presence with the configured application id reaches the Discord app.
         [Fact]
         public async Task PresenceReachesDiscordApp()
         {
@@ -260,7 +260,7 @@ namespace SelviRo.Tests
             Assert.Contains("перенаправление", error.Message);
         }
 
-        // L13: the gateway indicator picks the main server, else the mirror, else none.
+        // The gateway indicator picks the main server, else the mirror, else none.
         [Fact]
         public async Task ServerStatusSelectsMainThenMirror()
         {

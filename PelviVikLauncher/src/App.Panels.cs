@@ -116,16 +116,15 @@ public partial class App {
     // RelativeTransform is in brush-relative units. An offset of -1.3 puts the highlight band, at
     // gradient stops .32–.68, fully off the shape.
     var translate=new TranslateTransform(-1.3,0); core.RelativeTransform=translate; layer.Children.Add(new System.Windows.Shapes.Path{Data=crystal,Fill=core,Opacity=.65});
-    var c=new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames{Duration=TimeSpan.FromSeconds(5.4),RepeatBehavior=System.Windows.Media.Animation.RepeatBehavior.Forever};
+    var sweep=new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames{Duration=TimeSpan.FromSeconds(5.4),RepeatBehavior=System.Windows.Media.Animation.RepeatBehavior.Forever};
     // The highlight sweeps from -1.3 to 1.3 in 2.2 s, then the discrete frame holds it off-shape
     // until 5.4 s. The repeat then jumps back to -1.3 unseen.
-    c.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(-1.3,System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.Zero))); c.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(1.3,System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromSeconds(2.2)))); c.KeyFrames.Add(new System.Windows.Media.Animation.DiscreteDoubleKeyFrame(1.3,System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromSeconds(5.4)))); System.Windows.Media.Animation.Timeline.SetDesiredFrameRate(c,30); translate.BeginAnimation(TranslateTransform.XProperty,c);
+    sweep.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(-1.3,System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.Zero))); sweep.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(1.3,System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromSeconds(2.2)))); sweep.KeyFrames.Add(new System.Windows.Media.Animation.DiscreteDoubleKeyFrame(1.3,System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromSeconds(5.4)))); System.Windows.Media.Animation.Timeline.SetDesiredFrameRate(sweep,30); translate.BeginAnimation(TranslateTransform.XProperty,sweep);
   }
   private void UpdateConnectionInfo() {
     // This shows the saved public server, even when config now holds local values.
-    var server = publicServer;
-    Get<TextBlock>("PublicConnectionInfo").Text = "Основной: " + server.Host + ":" + server.Port +
-      "\nЗеркало: " + (string.IsNullOrWhiteSpace(server.MirrorHost) ? "не задано" : server.MirrorHost + ":" + server.MirrorPort) +
+    Get<TextBlock>("PublicConnectionInfo").Text = "Основной: " + publicServer.Host + ":" + publicServer.Port +
+      "\nЗеркало: " + (string.IsNullOrWhiteSpace(publicServer.MirrorHost) ? "не задано" : publicServer.MirrorHost + ":" + publicServer.MirrorPort) +
       "\nАдрес выбирается автоматически; приоритет у основного сервера.";
   }
   private void InitializeConnectionMode() {

@@ -224,8 +224,8 @@ public static class GothicFrame
         if (width <= 0 || height <= 0) return;
         // The asset argument supplies only the directory; the file is chosen by aspect ratio, e.g.
         // 300×150 (2.0) picks the wide art.
-        string suffix = width / height >= 1.5 ? "panel-wide-hd.png" : "panel-portrait-hd.png";
-        string candidate = Path.Combine(Path.GetDirectoryName(asset)!, suffix);
+        string file = width / height >= 1.5 ? "panel-wide-hd.png" : "panel-portrait-hd.png";
+        string candidate = Path.Combine(Path.GetDirectoryName(asset)!, file);
         var slices = Prepare(candidate);
         // Corners are drawn at most 22 units and never over a third of the shorter side, so the
         // middle never has negative size; e.g. 60×40 gives 13.33.

@@ -63,7 +63,7 @@ namespace SelviRo
 
         async Task UpdateLauncher()
         {
-            string update = Path.Combine(baseDir, "PelviVikUpdater.exe");
+            string updater = Path.Combine(baseDir, "PelviVikUpdater.exe");
             string staged = null;
             selfUpdating = true; cancellation = new CancellationTokenSource(); SetBusy(true);
             // Each attempt stages into a fresh GUID folder, so files from an earlier attempt never
@@ -103,16 +103,16 @@ namespace SelviRo
                 cancellation.Token.ThrowIfCancellationRequested();
                 staged = Path.Combine(stage, "apply-update.exe");
                 // The updater runs from its copy in the staging folder, not from baseDir.
-                File.Copy(update, staged, true);
+                File.Copy(updater, staged, true);
                 // The trailing backslash is trimmed because a backslash before the closing quote
                 // would escape it. The process id is passed as the third argument.
-                var pi = new ProcessStartInfo(staged, "\"" + baseDir.TrimEnd('\\') + "\" \"" + stage + "\" " + Process.GetCurrentProcess().Id)
+                var startInfo = new ProcessStartInfo(staged, "\"" + baseDir.TrimEnd('\\') + "\" \"" + stage + "\" " + Process.GetCurrentProcess().Id)
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     WorkingDirectory = stage
                 };
-                Process.Start(pi);
+                Process.Start(startInfo);
                 busy = false;
                 window.Close();
             }
